@@ -106,7 +106,7 @@ namespace LopunnyArbiter
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{characterPrefabName}\" because it doesn't have \"ModelLocator\" component");
                     return;
                 }
-                GameObject model = modelLocator.modelTransform.gameObject;
+                GameObject model = modelLocator.modelTransform?.gameObject;
                 ModelSkinController modelSkinController = null;
                 // If the model transform is missing the skin is skipped, as it is when the model
                 // has no ModelSkinController.

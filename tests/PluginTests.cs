@@ -74,8 +74,9 @@ namespace LopunnyArbiter.Tests
         {
             AssertNoSkin(new GameObject("CommandoBody"), "[Warning:LopunnyArbiter] Failed to add \"LopunnySkin\" skin because \"ArbiterBody\" doesn't exist");
             AssertNoSkin(new GameObject("ArbiterBody"), "doesn't have \"ModelLocator\" component");
-            GameObject body = Program.ArbiterBody();
-            body.TryGetComponent(out ModelLocator modelLocator);
+            GameObject body = new GameObject("ArbiterBody");
+            ModelLocator modelLocator = body.AddComponent<ModelLocator>();
+            AssertNoSkin(body, "doesn't have \"ModelSkinController\" component");
             modelLocator.modelTransform = new GameObject("mdlArbiter").transform;
             AssertNoSkin(body, "doesn't have \"ModelSkinController\" component");
             modelLocator.modelTransform.gameObject.AddComponent<ModelSkinController>().skins = Array.Empty<SkinDef>();
