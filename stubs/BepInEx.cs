@@ -25,12 +25,8 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public class ManualLogSource
+    public class ManualLogSource(string sourceName)
     {
-        private readonly string sourceName;
-
-        public ManualLogSource(string sourceName) => this.sourceName = sourceName;
-
         public void LogWarning(object data) => Console.WriteLine($"[Warning:{sourceName}] {data}");
 
         public void LogError(object data) => Console.WriteLine($"[Error:{sourceName}] {data}");

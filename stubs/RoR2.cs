@@ -39,8 +39,8 @@ namespace RoR2
         public static void SetBodyPrefabs(GameObject[] newBodyPrefabs)
         {
             bodyPrefabs = newBodyPrefabs;
-            skins = bodyPrefabs.Select(prefab => prefab.TryGetComponent(out ModelLocator modelLocator) && modelLocator.modelTransform
-                && modelLocator.modelTransform.gameObject.TryGetComponent(out ModelSkinController controller) ? controller.skins : Array.Empty<SkinDef>()).ToArray();
+            skins = bodyPrefabs.Select(prefab => prefab.TryGetComponent(out ModelLocator modelLocator)
+                && modelLocator.modelTransform?.gameObject.TryGetComponent(out ModelSkinController controller) == true ? controller.skins : Array.Empty<SkinDef>()).ToArray();
             availability.MakeAvailable();
         }
 

@@ -38,6 +38,7 @@ namespace LopunnyArbiter.Tests
             Assert.Same(controller.skins, skins);
             Assert.Equal(("skinArbiterDefault", 2, "LopunnySkin", "WELREVAN_SKIN_LOPUNNYSKIN_NAME", "LopunnySkinIcon", null), (skins[0].name, skins.Length, skin.name, skin.nameToken, skin.icon.name, skin.unlockableDef));
             Assert.Equal(("arbiter", "HGStandard", ShadowCastingMode.Off, "ArbiterMesh", "arbiter", info.renderer), (info.defaultMaterial.name, info.defaultMaterial.shader.name, info.defaultShadowCastingMode, info.renderer.gameObject.name, skin.meshReplacements[0].mesh.name, skin.meshReplacements[0].renderer));
+            Assert.All(new Array[] { skin.baseSkins, skin.gameObjectActivations, skin.minionSkinReplacements, skin.projectileGhostReplacements }, Assert.Empty);
 
             UnlockableDef lopunny = ScriptableObject.CreateInstance<UnlockableDef>();
             lopunny.cachedName = "Lopunny";
